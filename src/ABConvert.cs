@@ -14,6 +14,21 @@ namespace Dal
         public static string BVTable { get { return _BVTable; } }
         private static readonly string _BVTable;
 
+        static ABConvert()
+        {
+            _BVTable = "fZodR9XQDSUm21yCkr6zBqiveYah8bt4xsWpHnJE7jL5VG3guMTKNPAwcF";
+            XOR = 177451812;
+            BaseChar = new Dictionary<char, ushort>();
+            for (ushort i = 0; i < _BVTable.Length; i++)
+                BaseChar[_BVTable[i]] = i;
+            // Digits 0 to 5 of the code go to positions 11, 10, 3, 8, 4 and 6. Digits 6 to 9, at
+            // positions 2, 5, 7 and 9, always read "1", "4", "1" and "7", so their weight is in ADD.
+            Displacements = new ushort[] { 11, 10, 3, 8, 4, 6, 2, 5, 7, 9 };
+            ADD = 8728348608;
+            for (ushort i = 0; i < 4; i++)
+                ADD += BaseChar["1417"[i]] * Exponentiation(58, (ulong)(6 + i));
+        }
+
         public static string ToAVString(string bv)
         {
             return string.Format("av{0}", ToAVNumber(bv));

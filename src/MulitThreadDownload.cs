@@ -496,12 +496,8 @@ namespace Dal
                         client.UserAgent = PublicConfig.HTTP_UserAgent;
                         request.AddHeader("Referer", string.Format("http://www.bilibili.com/video/av{0}", DownInfo.Pinfo.Av));
                     }
-                    // With a single thread no Range header is sent and the whole file is
-                    // requested. That only matches a block when the block covers the whole file.
-                    if (index > 1)
-                    {
-                        request.AddHeader("Range", string.Format("bytes={0}-{1}", range[0], range[1]));
-                    }
+                    // Every block asks for its own byte range, with one thread as with several.
+                    request.AddHeader("Range", string.Format("bytes={0}-{1}", range[0], range[1]));
                     request.ResponseWriter = responseStream =>
                     {
                         const int length2 = 10240; //缓冲
@@ -510,8 +506,8 @@ namespace Dal
                         while (n > 0)
                         {
                             if (isPause) return;
-                            // The global limit works together with ResetSpeedCounter-style resets
-                            // of PublicVar.DownLength elsewhere. Writers wait in 100 ms steps
+                            // The global limit works together with PublicVar, which resets
+                            // PublicVar.DownLength once a second. Writers wait in 100 ms steps
                             // while the shared counter is over NewMaxSpeed MB.
                             var maxSpeedStatus = PublicConfig.NewMaxSpeed > 0f;
                             if (maxSpeedStatus)
