@@ -283,11 +283,12 @@ namespace Dal
                     return;
                 }
 
-                // Blocks are taken from the start of the range in blockSize steps. The last block
-                // is clipped to range[1]. Example: range 0-332 with blockSize 100 gives 0-99,
-                // 100-199, 200-299 and 300-332.
+                // Blocks are taken from the start of the range in blockSize steps. The last block,
+                // the one that left fits in, ends at range[1]. Example: range 0-332 with blockSize
+                // 100 gives 0-99, 100-199, 200-299 and 300-332; range 0-300 gives 0-99, 100-199
+                // and 200-300.
                 var blockEnd = length - left + blockSize + range[0] - 1;
-                if (blockEnd > range[1])
+                if (left <= blockSize)
                 {
                     blockEnd = range[1];
                 }

@@ -53,6 +53,19 @@ namespace Dal.Tests
         }
 
         [Fact]
+        public void PartsOfOneByteMoreThanABlockKeepTheirLastByte()
+        {
+            // Three parts of 104858 bytes each, one more than a 0.1 MB block.
+            string source = standIn.AddVideo(Av, 11005, 3 * 104858);
+            string savePath = Path.Combine(saveDir, "edge.flv");
+
+            MulitThreadDownload download = Download(11005, savePath);
+
+            Assert.True(download.isComplete, download.errorMsg);
+            Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(savePath));
+        }
+
+        [Fact]
         public void DownloadsOneThreadAndSpeedLimitedFilesOfSeveralBlocks()
         {
             string source = standIn.AddVideo(Av, 11002, 350000);
