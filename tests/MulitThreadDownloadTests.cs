@@ -25,7 +25,6 @@ namespace Dal.Tests
 
         public void Dispose()
         {
-            PublicConfig.NewMaxSpeed = 0;
             if (Directory.Exists(saveDir)) Directory.Delete(saveDir, true);
         }
 

@@ -80,9 +80,7 @@ namespace Gma.QrCodeNet.Encoding.Windows.Render
 {
     public enum QuietZoneModules
     {
-        Zero = 0,
-        Two = 2,
-        Four = 4
+        Two = 2
     }
 
     /// <summary>
