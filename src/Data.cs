@@ -124,7 +124,7 @@ namespace Dal
             bilibiliData.Key = Common.NewC.GetString(HtmlCode, LookupString(8486), LookupString(8540), false, 0);
             bilibiliData.Up = Common.NewC.GetString(HtmlCode, LookupString(8552), LookupString(8406), false, 0);
             // Mid stays at its earlier value if extraction throws. A non-numeric Mid then makes
-            // Convert.ToInt32 fail at the later check, which clears UpSign and UpImage.
+            // Convert.ToInt64 fail at the later check, which clears UpSign and UpImage.
             try
             {
                 bilibiliData.Mid = Common.NewC.GetString(HtmlCode, LookupString(8602), LookupString(950), false, 0);
@@ -160,7 +160,7 @@ namespace Dal
             }
             try
             {
-                if (Convert.ToInt32(bilibiliData.Mid) > 0)
+                if (Convert.ToInt64(bilibiliData.Mid) > 0)
                 {
                     GetUpImage(ref bilibiliData);
                 }

@@ -16,6 +16,8 @@ namespace Dal.Tests
         {
             standIn.AddAccount("bob", "{\"SESSDATA\":\"bob%2C1\",\"mid\":2002,\"uname\":\"bob\",\"face\":\"http://i0.hdslb.com/bob.jpg\",\"point\":7,"
                 + "\"level_info\":{\"current_level\":4,\"current_min\":4500,\"current_exp\":5000,\"next_exp\":10800},\"vipType\":2,\"vipStatus\":1}");
+            standIn.AddAccount("carol", "{\"SESSDATA\":\"carol\",\"mid\":3493088510000000,\"uname\":\"carol\",\"face\":\"\",\"point\":0,"
+                + "\"level_info\":{\"current_level\":1,\"current_min\":0,\"current_exp\":0,\"next_exp\":1},\"vipType\":0,\"vipStatus\":0}");
             PublicConfig.BilibiliCookieFilePath = cookieFile;
             PublicConfig.BilibiliCookie = "";
         }
@@ -46,6 +48,11 @@ namespace Dal.Tests
             Assert.Equal(2, info.VipType);
             Assert.Equal(1, info.VipStatus);
             Assert.True(PublicConfig.BilibiliIsLogin);
+
+            // A user id past the 32-bit range.
+            info = user.GetUserInfo("SESSDATA=carol");
+            Assert.Equal(3493088510000000, info.Mid);
+            Assert.Equal("carol", info.UName);
         }
 
         [Fact]

@@ -5,7 +5,7 @@ namespace Mode
     /// </summary>
     public class BiliUserInfo
     {
-        public int Mid;
+        public long Mid;
         public string UName;
         public string Face;
         public string Sign;

@@ -28,7 +28,10 @@ namespace Dal.bi
         {
             HttpWebRequest request =
                 (HttpWebRequest) WebRequest.Create(Common.PublicConfig.HttpProt + (string)LookupString(12306) + new Random().NextDouble());
-            request.Headers.Add((string)LookupString(12414), cookie__);
+            if (cookie__ == "")
+                request.CookieContainer = new CookieContainer();
+            else
+                request.Headers.Add((string)LookupString(12414), cookie__);
             HttpWebResponse response = (HttpWebResponse) request.GetResponse();
 
             try
@@ -70,7 +73,10 @@ namespace Dal.bi
         {
             HttpWebRequest request =
                 (HttpWebRequest)WebRequest.Create(Common.PublicConfig.HttpProt + (string)LookupString(12506) + new Random().NextDouble());
-            request.Headers.Add((string)LookupString(12414), cookie__);
+            if (cookie__ == "")
+                request.CookieContainer = new CookieContainer();
+            else
+                request.Headers.Add((string)LookupString(12414), cookie__);
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             try
@@ -91,7 +97,10 @@ namespace Dal.bi
         private static void RequestWithCookie(object url)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create((string)url);
-            request.Headers.Add((string)LookupString(12414), cookie__);
+            if (cookie__ == "")
+                request.CookieContainer = new CookieContainer();
+            else
+                request.Headers.Add((string)LookupString(12414), cookie__);
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             try
@@ -121,9 +130,11 @@ namespace Dal.bi
             try
             {
                 Stream stream = response.GetResponseStream();
-                Image image = Image.FromStream(stream);
-                refreshCookie(response.Cookies);
-                return new Bitmap(image);
+                using (Image image = Image.FromStream(stream))
+                {
+                    refreshCookie(response.Cookies);
+                    return new Bitmap(image);
+                }
             }
             finally
             {
@@ -152,7 +163,7 @@ namespace Dal.bi
 
         public static string GetLoginInfoHeart()
         {
-            if (auth_code == null)
+            if (string.IsNullOrEmpty(auth_code))
                 return string.Empty;
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Common.PublicConfig.HttpProt + (string)LookupString(12912));
@@ -449,14 +460,7 @@ namespace Dal.bi
 
         private static string EncryptPassword(object hash, object password, object key)
         {
-            hash = UrlEncode((string)hash);
-            password = UrlEncode((string)password);
-            key = UrlEncode((string)key);
-            return (string)NewC.POST_HTTP((string)LookupString(15004), string.Concat(new string[]
-            {
-                (string)LookupString(15124), (string)hash, (string)LookupString(14076), (string)password,
-                (string)LookupString(15146), (string)key
-            }), string.Empty, false);
+            return (string)RSAFromPkcs8.EncryptData((string)hash + (string)password, (string)key, (string)LookupString(13636));
         }
 
         private static string Sign(object o)

@@ -87,7 +87,7 @@ namespace Dal.bi
                         {
                             biliUserInfo = new BiliUserInfo()
                             {
-                                Mid = Convert.ToInt32(jp1["mid"]),
+                                Mid = Convert.ToInt64(jp1["mid"]),
                                 UName = jp1["uname"].ToString(),
                                 Face = jp1["face"].ToString(),
                                 Scores = Convert.ToInt32(jp1["point"]),
