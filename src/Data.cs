@@ -222,14 +222,16 @@ namespace Dal
         {
             try
             {
-                WebClient MyWeb = new WebClient();
-                MyWeb.Encoding = Encoding.UTF8;
-                MyWeb.Headers.Set(LookupString(9648), Common.PublicConfig.Accept_Language);
-                MyWeb.Headers.Set(LookupString(9682), LookupString(9710));
-                MyWeb.Headers.Set(LookupString(9810), LookupString(9828));
-                string temp = MyWeb.UploadString(Common.PublicConfig.HttpProt + LookupString(9898), LookupString(9984), LookupString(9996) + VideoInfo.Mid);
-                Mode.Bilibili.BiliUpInfo UpInfo = Common.JsonToDictionary.JsonToObject<Mode.Bilibili.BiliUpInfo>(temp);
-                VideoInfo.UpImage = UpInfo.Data.Face;
+                using (WebClient MyWeb = new WebClient())
+                {
+                    MyWeb.Encoding = Encoding.UTF8;
+                    MyWeb.Headers.Set(LookupString(9648), Common.PublicConfig.Accept_Language);
+                    MyWeb.Headers.Set(LookupString(9682), LookupString(9710));
+                    MyWeb.Headers.Set(LookupString(9810), LookupString(9828));
+                    string temp = MyWeb.UploadString(Common.PublicConfig.HttpProt + LookupString(9898), LookupString(9984), LookupString(9996) + VideoInfo.Mid);
+                    Mode.Bilibili.BiliUpInfo UpInfo = Common.JsonToDictionary.JsonToObject<Mode.Bilibili.BiliUpInfo>(temp);
+                    VideoInfo.UpImage = UpInfo.Data.Face;
+                }
             }
             catch
             {
@@ -304,13 +306,13 @@ namespace Dal
                 }));
                 return pages;
             }
-            // Without VideoData, the same JSON is read as a dictionary. The episode key must
-            // exist, otherwise the lookup throws.
-            Dictionary<string, object> stateData = Common.JsonToDictionary.JsonToObject<Dictionary<string, object>>(initialStateJson);
-            ArrayList episodes = stateData[LookupString(8856)] as ArrayList;
+            // Without VideoData, the same JSON is read as a dictionary. Without an initial state or
+            // an episode list, no episode parts are added and the regex branches below run.
+            Dictionary<string, object> stateData = initialState == null ? new Dictionary<string, object>() : Common.JsonToDictionary.JsonToObject<Dictionary<string, object>>(initialStateJson);
+            ArrayList episodes = GetValueOrEmpty(stateData, LookupString(8856)) as ArrayList;
             // Episode parts are added first, and the later regex branches append to them. So when
             // a regex also matches, the list can contain both sets.
-            pages.AddRange(episodes.Cast<Dictionary<string, object>>().Select(episode => new Mode.BiliPInfo()
+            if (episodes != null) pages.AddRange(episodes.Cast<Dictionary<string, object>>().Select(episode => new Mode.BiliPInfo()
             {
                 Av = videoInfo.Av,
                 Cid = Convert.ToInt32(episode[LookupString(4616)]),
