@@ -96,21 +96,26 @@ namespace Dal
         {
             try
             {
-                foreach (var item in Files)
+                lock (Files)
                 {
-                    try
+                    foreach (var item in Files)
                     {
-                        item.Close();
-                    }
-                    catch
-                    {
+                        try
+                        {
+                            item.Close();
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
+                // A part thread that calls this is not aborted: it goes on to set isPause and
+                // return.
                 foreach (var item in Tasks)
                 {
                     try
                     {
-                        item.Abort();
+                        if (item != Thread.CurrentThread) item.Abort();
                     }
                     catch
                     {
@@ -142,12 +147,13 @@ namespace Dal
         }
 
         /// <summary>
-        /// This runs on a background thread until the application-wide exit flag is set. It zeroes
-        /// the per-second byte counter used to throttle writers.
+        /// This runs on a background thread until the download completes or fails, or the
+        /// application-wide exit flag is set. It zeroes the per-second byte counter used to
+        /// throttle writers.
         /// </summary>
         private void ResetSpeedCounter()
         {
-            while (!PublicVar.IsExit)
+            while (!PublicVar.IsExit && !isComplete && !isError)
             {
                 try
                 {
@@ -349,7 +355,7 @@ namespace Dal
                     // The file size is taken only from the first address that answers while
                     // fileSize is still 0. Later mirrors are kept only when their ContentLength
                     // matches it exactly, so mirrors serving a different file are dropped.
-                    if (tempUrl.IndexOf(tmpUrl) == 0 && fileSize == 0)
+                    if (fileSize == 0)
                     {
                         fileSize = httpWebResponse.ContentLength;
                     }
@@ -483,7 +489,10 @@ namespace Dal
                     // FileMode.Create truncates, so each retry rewrites the block from its first
                     // byte. The stream is recorded in Files so StopAll can close it.
                     var fs = new FileStream(destFilePath, FileMode.Create);
-                    Files.Add(fs);
+                    lock (Files)
+                    {
+                        Files.Add(fs);
+                    }
 
                     var client = new RestClient(urls[0]) {ReadWriteTimeout = 15000, Timeout = 15000};
                     var request = new RestRequest(Method.GET);
@@ -527,18 +536,20 @@ namespace Dal
                             {
                                 Thread.Sleep(100);
                             }
-                            // allDownloadSize and writtenBytes are updated by several threads
-                            // without the lock. They are only approximate while parts run in
-                            // parallel.
-                            allDownloadSize += n;
-                            writtenBytes += n;
+                            // A failed write ends the attempt, and its bytes are not counted.
                             try
                             {
                                 fs.Write(bArr, 0, n);
                             }
                             catch
                             {
+                                return;
                             }
+                            // allDownloadSize and writtenBytes are updated by several threads
+                            // without the lock. They are only approximate while parts run in
+                            // parallel.
+                            allDownloadSize += n;
+                            writtenBytes += n;
                             n = responseStream.Read(bArr, 0, length2);
                         }
                     };
@@ -618,8 +629,10 @@ namespace Dal
                 foreach (var item in srcFilePaths)
                 {
                     moreMsg = String.Format("正在合并第{0}/{1}份文件...", ++count, lastCount);
-                    // A source that cannot be opened is retried every second until it succeeds or
-                    // the application exits. The merge blocks on a locked or missing part.
+                    // A source that cannot be opened or read is retried every second until it
+                    // succeeds or the application exits, after its bytes copied so far are cut off
+                    // again. The merge blocks on a locked or missing part.
+                    long itemStart = destStream.Position;
                     while (!PublicVar.IsExit)
                     {
                         try
@@ -657,6 +670,7 @@ namespace Dal
                         }
                         catch (Exception ex)
                         {
+                            destStream.SetLength(itemStart);
                             GC.Collect();
                             GC.Collect();
                             Thread.Sleep(1000);

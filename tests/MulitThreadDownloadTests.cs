@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Common;
 using Mode;
@@ -79,6 +81,74 @@ namespace Dal.Tests
             MulitThreadDownload limited = Download(11003, Path.Combine(saveDir, "limited.flv"));
             Assert.True(limited.isComplete, limited.errorMsg);
             Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(saveDir, "limited.flv")));
+        }
+
+        [Fact]
+        public void DownloadsFromTheBackupWhenTheFirstMirrorIsDown()
+        {
+            string source = standIn.AddVideo(Av, 11006, 300000);
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new FirstMirrorDown(proxy);
+            try
+            {
+                MulitThreadDownload download = Download(11006, Path.Combine(saveDir, "backup.flv"));
+                Assert.True(download.isComplete, download.errorMsg);
+                Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(saveDir, "backup.flv")));
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
+        }
+
+        [Fact]
+        public void AFailedBlockFailsThePartAndPausesTheDownload()
+        {
+            standIn.AddVideo(Av, 11007, 900000);
+            // A folder where the first block of part 0 is to be written makes that block fail.
+            string blockFile = NewC.GetTempFilePath(new BiliPInfo { Av = Av, Cid = 11007 }) + ".0_0-104856.tmp";
+            Directory.CreateDirectory(blockFile);
+            try
+            {
+                MulitThreadDownload download = Download(11007, Path.Combine(saveDir, "failed.flv"));
+                Assert.True(download.isError);
+                Assert.Equal("分块下载失败,请重试", download.errorMsg);
+                Assert.True(SpinWait.SpinUntil(() => download.isPause, 5000));
+            }
+            finally
+            {
+                Directory.Delete(blockFile);
+            }
+        }
+
+        /// <summary>
+        /// Sends the requests for the main CDN host, the first mirror, to a closed port.
+        /// </summary>
+        private sealed class FirstMirrorDown : IWebProxy
+        {
+            private readonly IWebProxy standIn;
+            private readonly Uri closedPort;
+
+            public FirstMirrorDown(IWebProxy standIn)
+            {
+                this.standIn = standIn;
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                closedPort = new Uri("http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port);
+                probe.Stop();
+            }
+
+            public ICredentials Credentials { get; set; }
+
+            public Uri GetProxy(Uri destination)
+            {
+                return destination.Host.StartsWith("upos-") ? closedPort : standIn.GetProxy(destination);
+            }
+
+            public bool IsBypassed(Uri host)
+            {
+                return false;
+            }
         }
 
         [Fact]
