@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Common;
 using Mode;
@@ -132,10 +131,7 @@ namespace Dal.Tests
             public FirstMirrorDown(IWebProxy standIn)
             {
                 this.standIn = standIn;
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                closedPort = new Uri("http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port);
-                probe.Stop();
+                closedPort = new Uri("http://127.0.0.1:" + StandIn.FreePort());
             }
 
             public ICredentials Credentials { get; set; }
