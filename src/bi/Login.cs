@@ -42,13 +42,12 @@ namespace Dal.bi
             }
             finally
             {
-                if (response != null) ((IDisposable) response).Dispose();
+                if (response != null) response.Dispose();
             }
         }
 
-        private static void refreshCookie(object o)
+        private static void refreshCookie(CookieCollection cookies)
         {
-            CookieCollection cookies = (CookieCollection)o;
             if (cookies.Count == 0) return;
 
             string value = string.Empty;
@@ -83,20 +82,20 @@ namespace Dal.bi
             {
                 StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.Default);
                 string data = reader.ReadToEnd();
-                string key = (string)NewC.GetString(data, (string)LookupString(12598), (string)LookupString(12616), false, 0);
-                hash = (string)NewC.GetString(data, (string)LookupString(12624), (string)LookupString(8756), false, 0);
+                string key = NewC.GetString(data, (string)LookupString(12598), (string)LookupString(12616), false, 0);
+                hash = NewC.GetString(data, (string)LookupString(12624), (string)LookupString(8756), false, 0);
                 refreshCookie(response.Cookies);
                 return key;
             }
             finally
             {
-                if (response != null) ((IDisposable)response).Dispose();
+                if (response != null) response.Dispose();
             }
         }
 
-        private static void RequestWithCookie(object url)
+        private static void RequestWithCookie(string url)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create((string)url);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             if (cookie__ == "")
                 request.CookieContainer = new CookieContainer();
             else
@@ -109,7 +108,7 @@ namespace Dal.bi
             }
             finally
             {
-                if (response != null) ((IDisposable)response).Dispose();
+                if (response != null) response.Dispose();
             }
         }
 
@@ -138,14 +137,14 @@ namespace Dal.bi
             }
             finally
             {
-                if (response != null) ((IDisposable)response).Dispose();
+                if (response != null) response.Dispose();
             }
         }
 
         public static Bitmap GetQrImage()
         {
             check_yqmCookie();
-            string json = (string)NewC.GET_HTTP(Common.PublicConfig.HttpProt + (string)LookupString(12792), "", false);
+            string json = NewC.GET_HTTP(Common.PublicConfig.HttpProt + (string)LookupString(12792), "", false);
             Dictionary<string, object> result = JsonToDictionary.JsonToObject<Dictionary<string, object>>(json);
             if (result[(string)LookupString(3140)].ToString() != (string)LookupString(3156))
                 return null;
@@ -153,8 +152,7 @@ namespace Dal.bi
             string url = ((Dictionary<string, object>)result[(string)LookupString(2522)])[(string)LookupString(12882)].ToString();
             auth_code = ((Dictionary<string, object>)result[(string)LookupString(2522)])[(string)LookupString(12892)].ToString();
 
-            QrCode qrCode = new QrCode();
-            new QrEncoder(ErrorCorrectionLevel.H).TryEncode(url, out qrCode);
+            new QrEncoder(ErrorCorrectionLevel.H).TryEncode(url, out QrCode qrCode);
             MemoryStream stream = new MemoryStream();
             new GraphicsRenderer(new FixedCodeSize(171, QuietZoneModules.Two), Brushes.Black, Brushes.White)
                 .WriteToStream(qrCode.Matrix, System.Drawing.Imaging.ImageFormat.Png, stream);
@@ -196,7 +194,7 @@ namespace Dal.bi
                 if (result[(string)LookupString(3140)].ToString() == (string)LookupString(13518))
                     return result[(string)LookupString(2522)].ToString();
 
-                string[] cookies = response.Headers[(string)LookupString(13532)].ToString()
+                string[] cookies = response.Headers[(string)LookupString(13532)]
                     .Replace((string)LookupString(13556), "").Split(new char[] { ';' });
                 foreach (string item in cookies)
                 {
@@ -228,9 +226,8 @@ namespace Dal.bi
             try
             {
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
-                string hash = string.Empty;
-                string key = GetPublicKey(out hash).Replace((string)LookupString(13628), "");
-                Password = (string)RSAFromPkcs8.EncryptData(hash + Password, key, (string)LookupString(13636));
+                string key = GetPublicKey(out string hash).Replace((string)LookupString(13628), "");
+                Password = RSAFromPkcs8.EncryptData(hash + Password, key, (string)LookupString(13636));
                 string body = string.Concat(new string[]
                 {
                     (string)LookupString(13650), System.Web.HttpUtility.UrlEncode(UserName, Encoding.UTF8),
@@ -283,7 +280,7 @@ namespace Dal.bi
                         }
                     }
 
-                    string[] cookies = response.Headers[(string)LookupString(13532)].ToString()
+                    string[] cookies = response.Headers[(string)LookupString(13532)]
                         .Replace((string)LookupString(13556), "").Split(new char[] { ';' });
                     foreach (string item in cookies)
                     {
@@ -326,7 +323,7 @@ namespace Dal.bi
                     (string)LookupString(13926), serviceQuery, (string)LookupString(13944), Code, (string)LookupString(388),
                     Sign(string.Concat((string)LookupString(13926), serviceQuery, (string)LookupString(13944), Code))
                 });
-                string text = (string)NewC.POST_HTTP(Common.PublicConfig.HttpProt + (string)LookupString(13966), query, "", true);
+                string text = NewC.POST_HTTP(Common.PublicConfig.HttpProt + (string)LookupString(13966), query, "", true);
                 Dictionary<string, object> result = JsonToDictionary.JsonToObject<Dictionary<string, object>>(text);
                 string hash = ((Dictionary<string, object>)result[(string)LookupString(2522)])[(string)LookupString(14054)].ToString();
                 string key = FetchText(((Dictionary<string, object>)result[(string)LookupString(2522)])[(string)LookupString(14066)].ToString());
@@ -453,20 +450,20 @@ namespace Dal.bi
             return builder.ToString();
         }
 
-        private static string FetchText(object o)
+        private static string FetchText(string key)
         {
-            return (string)NewC.POST_HTTP((string)LookupString(14852), (string)LookupString(14990) + System.Web.HttpUtility.UrlEncode((string)o), string.Empty, false);
+            return NewC.POST_HTTP((string)LookupString(14852), (string)LookupString(14990) + System.Web.HttpUtility.UrlEncode(key), string.Empty, false);
         }
 
-        private static string EncryptPassword(object hash, object password, object key)
+        private static string EncryptPassword(string hash, string password, string key)
         {
-            return (string)RSAFromPkcs8.EncryptData((string)hash + (string)password, (string)key, (string)LookupString(13636));
+            return RSAFromPkcs8.EncryptData(hash + password, key, (string)LookupString(13636));
         }
 
-        private static string Sign(object o)
+        private static string Sign(string query)
         {
             string salt = (string)LookupString(15168);
-            return ((string)NewC.GetMd5(string.Concat((string)o, salt), false)).ToLower();
+            return NewC.GetMd5(string.Concat(query, salt), false).ToLower();
         }
 
         private static void UpdateCookie()
@@ -524,7 +521,7 @@ namespace Dal.bi
 
         internal static void ProcessCookies(object o)
         {
-            refreshCookie(o);
+            refreshCookie((CookieCollection)o);
         }
 
         internal static void DisposeObject(object o) => ((IDisposable)o).Dispose();
@@ -678,7 +675,7 @@ namespace Dal.bi
 
         internal static object ComputeMd5(object o)
         {
-            return Sign(o);
+            return Sign((string)o);
         }
 
         internal static object PostHttpText(object o, object s, object w, bool x)
@@ -688,12 +685,12 @@ namespace Dal.bi
 
         internal static object FetchTextByKey(object o)
         {
-            return FetchText(o);
+            return FetchText((string)o);
         }
 
         internal static object ComputeSignature(object o, object s, object w)
         {
-            return EncryptPassword(o, s, w);
+            return EncryptPassword((string)o, (string)s, (string)w);
         }
 
         internal static object UrlEncodeValue(object o)
