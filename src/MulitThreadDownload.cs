@@ -47,14 +47,13 @@ namespace Dal
         private readonly List<Thread> Tasks = new List<Thread>();
         private List<string> DownUrls = new List<string>(); //下载地址
 
-        private int index = 0; //线程量
-        private int num = 0; //完成数
+        private int threadCount = 0; //线程量
+        private int finishedCount = 0; //完成数
         private readonly object Lock = new object(); //线程锁
         private long downloadSize; //下载大小
         private bool isMobile = false; //是否使用移动端地址
         private readonly List<FileStream> Files = new List<FileStream>(); //记录正在下载的文件
 
-        private static SystemDelegateFilterUrl _systemDelegateFilterUrl;
 
 
         public MulitThreadDownload(string _savePath, JJDownInfo DInfo, int _partIndex = 0)
@@ -87,9 +86,9 @@ namespace Dal
             taskResetSpeedCounter.IsBackground = true;
             taskResetSpeedCounter.Start();
 
-            var taskThemeTask = new Thread(ThemeTask);
-            taskThemeTask.IsBackground = true;
-            taskThemeTask.Start();
+            var taskMainTask = new Thread(MainTask);
+            taskMainTask.IsBackground = true;
+            taskMainTask.Start();
         }
 
         private void StopAll()
@@ -166,7 +165,7 @@ namespace Dal
             }
         }
 
-        private void ThemeTask()
+        private void MainTask()
         {
             #region 文件下载
 
@@ -177,12 +176,12 @@ namespace Dal
             {
                 urlList.Append(url + Environment.NewLine);
             }
-            Log("URLList:" + urlList.ToString());
+            Log("URLList:" + urlList);
 
             var fileInfo = new FileInfo(savePath);
             // fileSize has already been set by GetDurlList through FilterUrl. It is used here to
             // pick the thread count, the completeness check and the disk space check.
-            index = fileSize > PublicConfig.BigFileLength
+            threadCount = fileSize > PublicConfig.BigFileLength
                 ? PublicConfig.BigFileMaxDownThreadNum
                 : PublicConfig.MaxDownThreadNum; //大文件使用更多的下载线程
 
@@ -218,49 +217,49 @@ namespace Dal
                 return;
             }
 
-            Log(string.Format("线程:{0}", index));
+            Log(string.Format("线程:{0}", threadCount));
 
             #region 文件分片
 
             var tempPath = NewC.GetTempFilePath(DownInfo.Pinfo);
-            for (var i = 0; i < index; i++)
+            for (var i = 0; i < threadCount; i++)
             {
                 string destFilePath = string.Format("{0}.{1}.temp", tempPath, i);
                 downTempFiles.Add(destFilePath);
-                // Each part gets fileSize/index bytes. Example: fileSize 1000, index 3 gives begin
-                // 333 and end 1, so parts are 0-332, 333-665 and 666-1000.
-                var begin = fileSize/index; //分块大小
-                var end = fileSize%index;
+                // Each part gets fileSize/threadCount bytes. Example: fileSize 1000, threadCount 3 gives
+                // partSize 333 and remainder 1, so parts are 0-332, 333-665 and 666-1000.
+                var partSize = fileSize/threadCount; //分块大小
+                var remainder = fileSize%threadCount;
 
-                var beginSite = new List<long> {i*begin};
+                var partRange = new List<long> {i*partSize};
 
                 #region 分片下载文件
 
-                var isFinish = i == index - 1;
+                var isLastPart = i == threadCount - 1;
                
-                if (!isFinish)
+                if (!isLastPart)
                 {
-                    beginSite.Add(i*begin + begin - 1);
+                    partRange.Add(i*partSize + partSize - 1);
                 }
                 else
                 {
-                    // The last part also takes the fileSize%index remainder. Its end offset is
-                    // begin*index+end, which equals fileSize, one past the last byte index. Other
-                    // parts end on an inclusive index.
-                    beginSite.Add(i*begin + begin + end);
+                    // The last part also takes the remainder. Its end offset is
+                    // partSize*threadCount+remainder, which equals fileSize, one past the last byte
+                    // index. Other parts end on an inclusive index.
+                    partRange.Add(i*partSize + partSize + remainder);
                 }
             
-                long[] longs =
+                long[] range =
                 {
-                    beginSite[0], beginSite[1]
+                    partRange[0], partRange[1]
                 };
-                Log(string.Format("Begin:{0},end:{1}", beginSite[0], beginSite[1]));
+                Log(string.Format("Begin:{0},end:{1}", partRange[0], partRange[1]));
                 #endregion
 
                 var task = new Thread(DownloadPart);
                 task.IsBackground = true;
                 Tasks.Add(task);
-                task.Start(new object[] {destFilePath, longs});
+                task.Start(new object[] {destFilePath, range});
                 // Part threads are started one second apart.
                 Thread.Sleep(1000);
             }
@@ -423,8 +422,7 @@ namespace Dal
                     }
 
                     replaceUrl.AddRange(dl);
-                    _systemDelegateFilterUrl = new SystemDelegateFilterUrl(FilterUrl);
-                    _systemDelegateFilterUrl.Invoke(replaceUrl, tmpUrls);
+                    FilterUrl(replaceUrl, tmpUrls);
 
                     // If no address passes the filter, the list from the last successful call is
                     // used. The loop only exits, after 5 s pauses, once some list is non-empty.
@@ -510,17 +508,16 @@ namespace Dal
                     request.AddHeader("Range", string.Format("bytes={0}-{1}", range[0], range[1]));
                     request.ResponseWriter = responseStream =>
                     {
-                        const int length2 = 10240; //缓冲
-                        var bArr = new byte[length2];
-                        var n = responseStream.Read(bArr, 0, length2);
+                        const int bufferLength = 10240; //缓冲
+                        var buffer = new byte[bufferLength];
+                        var n = responseStream.Read(buffer, 0, bufferLength);
                         while (n > 0)
                         {
                             if (isPause) return;
                             // The global limit works together with PublicVar, which resets
                             // PublicVar.DownLength once a second. Writers wait in 100 ms steps
                             // while the shared counter is over NewMaxSpeed MB.
-                            var maxSpeedStatus = PublicConfig.NewMaxSpeed > 0f;
-                            if (maxSpeedStatus)
+                            if (PublicConfig.NewMaxSpeed > 0f)
                             {
                                 while (PublicVar.DownLength > PublicConfig.NewMaxSpeed*1024f*1024f)
                                 {
@@ -539,7 +536,7 @@ namespace Dal
                             // A failed write ends the attempt, and its bytes are not counted.
                             try
                             {
-                                fs.Write(bArr, 0, n);
+                                fs.Write(buffer, 0, n);
                             }
                             catch
                             {
@@ -550,7 +547,7 @@ namespace Dal
                             // parallel.
                             allDownloadSize += n;
                             writtenBytes += n;
-                            n = responseStream.Read(bArr, 0, length2);
+                            n = responseStream.Read(buffer, 0, bufferLength);
                         }
                     };
                     client.Execute(request);
@@ -598,10 +595,10 @@ namespace Dal
             // lock, so only the thread that finishes last merges all parts.
             lock (Lock)
             {
-                num++;
-                // index equals the number of part threads started. The final merge waits until
+                finishedCount++;
+                // threadCount equals the number of part threads started. The final merge waits until
                 // every part has called PartFinished.
-                if (num == index) //是最后一个下载线程
+                if (finishedCount == threadCount) //是最后一个下载线程
                 {
                     FileCombineHelper(savePath, downTempFiles);
                     isComplete = true;
@@ -664,7 +661,7 @@ namespace Dal
                             }
                             catch (Exception ex)
                             {
-                                Log("删除文件错误:" + ex.Message.ToString() + " File:" + item);
+                                Log("删除文件错误:" + ex.Message + " File:" + item);
                             }
                             break;
                         }
@@ -674,7 +671,7 @@ namespace Dal
                             GC.Collect();
                             GC.Collect();
                             Thread.Sleep(1000);
-                            Log("合并文件时出错:" + ex.Message.ToString() + " File:" + item);
+                            Log("合并文件时出错:" + ex.Message + " File:" + item);
                         }
                     }
                 }
