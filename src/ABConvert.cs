@@ -47,8 +47,7 @@ namespace Dal
 
             // Undoes ToBVString: subtracting ADD and applying XOR reverses (av ^ XOR) + ADD, with
             // ulong arithmetic wrapping on both sides.
-            ulong result = (avnum - ADD) ^ XOR;
-            return result;
+            return (avnum - ADD) ^ XOR;
         }
 
         public static string ToBVString(string av)
@@ -65,8 +64,7 @@ namespace Dal
             for (ushort i = 0; i < 10; i++)
                 bv[Displacements[i] - 2] = BVTable[Convert.ToInt32(av / Exponentiation(58, i) % 58)];
 
-            string result = string.Format("BV{0}", new string(bv));
-            return result;
+            return string.Format("BV{0}", new string(bv));
         }
 
         private static ulong Exponentiation(ulong n, ulong p)

@@ -7,8 +7,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Common;
 using System.Web;
-using System.Drawing.Imaging;
-using System.Runtime.CompilerServices;
 
 namespace Dal
 {
@@ -368,8 +366,8 @@ namespace Dal
                 {
                     // Each part link is turned into a URL, so GetCid fetches that part's page. If
                     // GetCid gives no name, the link text is used.
-                    int cid = GetCid(LookupString(9184) + match.Groups[1].Value.ToString(), videoInfo.Av, out string pName);
-                    pages.Add(new Mode.BiliPInfo() { Av = videoInfo.Av, Cid = cid, PName = pName == "" ? Common.NewC.ToGB2312(match.Groups[2].Value.ToString()) : pName, Name = videoInfo.Title, Provinces = Common.NewC.GetProvinces(videoInfo.Title), P = num++ });
+                    int cid = GetCid(LookupString(9184) + match.Groups[1].Value, videoInfo.Av, out string pName);
+                    pages.Add(new Mode.BiliPInfo() { Av = videoInfo.Av, Cid = cid, PName = pName == "" ? Common.NewC.ToGB2312(match.Groups[2].Value) : pName, Name = videoInfo.Title, Provinces = Common.NewC.GetProvinces(videoInfo.Title), P = num++ });
                 }
             }
             return pages;
