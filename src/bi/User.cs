@@ -38,8 +38,8 @@ namespace Dal.bi
 
             string jsonStr;
             int retryCount = 0;
-            Dictionary<string, object> jp;
-            Dictionary<string, object> jp1;
+            Dictionary<string, object> navResult;
+            Dictionary<string, object> userData;
             while (true)
             {
                 try
@@ -53,12 +53,12 @@ namespace Dal.bi
                     jsonStr = "{\"data\":{}}";
                     Dictionary<string, object> navJson = Common.JsonToDictionary.JsonToObject<Dictionary<string, object>>(jsonStr);
                     jsonStr = Common.NewC.GET_HTTP(PublicConfig.HttpProt + "api.bilibili.com/nav", cookie, false);
-                    jp = Common.JsonToDictionary.JsonToObject<Dictionary<string, object>>(jsonStr);
+                    navResult = Common.JsonToDictionary.JsonToObject<Dictionary<string, object>>(jsonStr);
                     BiliUserInfo biliUserInfo = new BiliUserInfo();
-                    jp1 = jp["data"] as Dictionary<string, object>;
+                    userData = navResult["data"] as Dictionary<string, object>;
                     // A missing or non-object "data" counts as not logged in, the same as isLogin
                     // being false.
-                    bool is_login = jp1 != null && (bool)jp1["isLogin"];
+                    bool is_login = userData != null && (bool)userData["isLogin"];
                     if (!is_login)
                     {
                         // The post-increment lets counts 0 to 3 pass, so five requests are made
@@ -73,7 +73,7 @@ namespace Dal.bi
                         continue;
                     }
                     Dictionary<string, object> navData = navJson["data"] as Dictionary<string, object>;
-                    Dictionary<string, object> Level_Info = jp1["level_info"] as Dictionary<string, object>;
+                    Dictionary<string, object> Level_Info = userData["level_info"] as Dictionary<string, object>;
                     // The profile is filled only when level_info and navData are present.
                     // Otherwise an empty BiliUserInfo is returned, but the user is still marked as
                     // logged in.
@@ -87,10 +87,10 @@ namespace Dal.bi
                         {
                             biliUserInfo = new BiliUserInfo()
                             {
-                                Mid = Convert.ToInt64(jp1["mid"]),
-                                UName = jp1["uname"].ToString(),
-                                Face = jp1["face"].ToString(),
-                                Scores = Convert.ToInt32(jp1["point"]),
+                                Mid = Convert.ToInt64(userData["mid"]),
+                                UName = userData["uname"].ToString(),
+                                Face = userData["face"].ToString(),
+                                Scores = Convert.ToInt32(userData["point"]),
                                 Coins = -1,
                                 BCoins = -1,
                                 Sign = "",
@@ -98,8 +98,8 @@ namespace Dal.bi
                                 Level_Info_Current_Level = Convert.ToInt32(Level_Info["current_level"]),
                                 Level_Info_Current_Min = Convert.ToInt32(Level_Info["current_min"]),
                                 Level_Info_Current_EXP = Convert.ToInt32(Level_Info["current_exp"]),
-                                VipType = Convert.ToInt32(jp1["vipType"]),
-                                VipStatus = Convert.ToInt32(jp1["vipStatus"]),
+                                VipType = Convert.ToInt32(userData["vipType"]),
+                                VipStatus = Convert.ToInt32(userData["vipStatus"]),
                                 UserStatus = String.Empty
                             };
                         }
@@ -112,8 +112,7 @@ namespace Dal.bi
                 {
                     // Any exception returns the placeholder at once, with no retry. Neither login
                     // flag is changed.
-                    BiliUserInfo biliUserInfo = new BiliUserInfo() { UName = "未登录用户" };
-                    return biliUserInfo;
+                    return new BiliUserInfo() { UName = "未登录用户" };
                 }
             }
         }
