@@ -19,7 +19,7 @@ namespace Dal.bi
 {
     public static class Login
     {
-        private static string cookie__;
+        private static string loginCookie;
         private static string access_key = String.Empty;
         private static string auth_code = String.Empty;
         private static string serviceQuery;
@@ -28,10 +28,10 @@ namespace Dal.bi
         {
             HttpWebRequest request =
                 (HttpWebRequest) WebRequest.Create(Common.PublicConfig.HttpProt + (string)LookupString(12306) + new Random().NextDouble());
-            if (cookie__ == "")
+            if (loginCookie == "")
                 request.CookieContainer = new CookieContainer();
             else
-                request.Headers.Add((string)LookupString(12414), cookie__);
+                request.Headers.Add((string)LookupString(12414), loginCookie);
             HttpWebResponse response = (HttpWebResponse) request.GetResponse();
 
             try
@@ -65,17 +65,17 @@ namespace Dal.bi
                     value = cookie.Value;
                 }
             }
-            cookie__ = string.Concat((string)LookupString(12464), access_key, (string)LookupString(12476), value);
+            loginCookie = string.Concat((string)LookupString(12464), access_key, (string)LookupString(12476), value);
         }
 
         private static string GetPublicKey(out string hash)
         {
             HttpWebRequest request =
                 (HttpWebRequest)WebRequest.Create(Common.PublicConfig.HttpProt + (string)LookupString(12506) + new Random().NextDouble());
-            if (cookie__ == "")
+            if (loginCookie == "")
                 request.CookieContainer = new CookieContainer();
             else
-                request.Headers.Add((string)LookupString(12414), cookie__);
+                request.Headers.Add((string)LookupString(12414), loginCookie);
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             try
@@ -96,10 +96,10 @@ namespace Dal.bi
         private static void RequestWithCookie(string url)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            if (cookie__ == "")
+            if (loginCookie == "")
                 request.CookieContainer = new CookieContainer();
             else
-                request.Headers.Add((string)LookupString(12414), cookie__);
+                request.Headers.Add((string)LookupString(12414), loginCookie);
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             try
@@ -120,10 +120,10 @@ namespace Dal.bi
             request.Referer = (string)LookupString(12718);
             request.Headers.Add((string)LookupString(9648), Common.PublicConfig.Accept_Language);
             request.UserAgent = Common.PublicConfig.HTTP_UserAgent;
-            if (cookie__ == "")
+            if (loginCookie == "")
                 request.CookieContainer = new CookieContainer();
             else
-                request.Headers.Add((string)LookupString(12414), cookie__);
+                request.Headers.Add((string)LookupString(12414), loginCookie);
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             try
@@ -173,7 +173,7 @@ namespace Dal.bi
             request.UserAgent = Common.PublicConfig.HTTP_UserAgent;
             request.Headers.Add((string)LookupString(9648), Common.PublicConfig.Accept_Language);
             request.Headers.Add((string)LookupString(13282), (string)LookupString(13318));
-            request.Headers.Add((string)LookupString(10764), cookie__);
+            request.Headers.Add((string)LookupString(10764), loginCookie);
 
             byte[] bytes = Encoding.UTF8.GetBytes((string)LookupString(13350) + auth_code + (string)LookupString(13372));
             request.ContentLength = bytes.Length;
@@ -204,13 +204,13 @@ namespace Dal.bi
                         string name = pair[0].Trim();
                         if (name == (string)LookupString(13574) || name == (string)LookupString(13590) || name == (string)LookupString(13608))
                             continue;
-                        cookie__ = string.Concat(new string[] { cookie__, (string)LookupString(13620), pair[0].Trim(), (string)LookupString(4980), pair[1].Trim() });
+                        loginCookie = string.Concat(new string[] { loginCookie, (string)LookupString(13620), pair[0].Trim(), (string)LookupString(4980), pair[1].Trim() });
                     }
                     catch
                     {
                     }
                 }
-                Common.PublicConfig.BilibiliCookie = cookie__;
+                Common.PublicConfig.BilibiliCookie = loginCookie;
                 UpdateCookie();
                 return text;
             }
@@ -247,7 +247,7 @@ namespace Dal.bi
                 request.UserAgent = Common.PublicConfig.HTTP_UserAgent;
                 request.Headers.Add((string)LookupString(9648), Common.PublicConfig.Accept_Language);
                 request.Headers.Add((string)LookupString(13282), (string)LookupString(13318));
-                request.Headers.Add((string)LookupString(10764), cookie__);
+                request.Headers.Add((string)LookupString(10764), loginCookie);
 
                 byte[] bytes = Encoding.UTF8.GetBytes(body);
                 request.ContentLength = bytes.Length;
@@ -293,9 +293,9 @@ namespace Dal.bi
                                 continue;
                             if (pair[0].Trim() == (string)LookupString(13608))
                                 continue;
-                            cookie__ = string.Concat(new string[]
+                            loginCookie = string.Concat(new string[]
                             {
-                                cookie__, (string)LookupString(13620), pair[0].Trim().Replace((string)LookupString(13904), ""),
+                                loginCookie, (string)LookupString(13620), pair[0].Trim().Replace((string)LookupString(13904), ""),
                                 (string)LookupString(4980), pair[1].Trim()
                             });
                         }
@@ -303,7 +303,7 @@ namespace Dal.bi
                         {
                         }
                     }
-                    Common.PublicConfig.BilibiliCookie = cookie__;
+                    Common.PublicConfig.BilibiliCookie = loginCookie;
                     UpdateCookie();
                     return text;
                 }
@@ -341,7 +341,7 @@ namespace Dal.bi
                     File.WriteAllText((string)LookupString(13826), query);
                 request.Method = (string)LookupString(9984);
                 request.ContentType = (string)LookupString(13212);
-                request.Headers.Add((string)LookupString(10764), cookie__);
+                request.Headers.Add((string)LookupString(10764), loginCookie);
                 request.UserAgent = Common.PublicConfig.HTTP_UserAgentLogin;
 
                 byte[] bytes = Encoding.UTF8.GetBytes(query);
@@ -384,7 +384,7 @@ namespace Dal.bi
                                 HttpWebRequest retryRequest = (HttpWebRequest)WebRequest.Create(Common.PublicConfig.HttpProt + (string)LookupString(14296));
                                 retryRequest.Method = (string)LookupString(9984);
                                 retryRequest.ContentType = (string)LookupString(13212);
-                                retryRequest.Headers.Add((string)LookupString(10764), cookie__);
+                                retryRequest.Headers.Add((string)LookupString(10764), loginCookie);
                                 retryRequest.UserAgent = Common.PublicConfig.HTTP_UserAgentLogin;
 
                                 query = string.Format((string)LookupString(14388), new object[]
@@ -480,7 +480,7 @@ namespace Dal.bi
         static Login()
         {
             serviceQuery = (string)LookupString(15236);
-            cookie__ = "";
+            loginCookie = "";
             access_key = "";
             auth_code = "";
         }
