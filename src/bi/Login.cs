@@ -508,14 +508,14 @@ namespace Dal.bi
 
         internal static object GetWebResponse(object o) => ((WebRequest)o).GetResponse();
 
-        internal static object GetResponseStream2(object o) => ((WebResponse)o).GetResponseStream();
+        internal static object GetResponseStream(object o) => ((WebResponse)o).GetResponseStream();
 
         internal static object GetDefaultEncoding()
         {
             return Encoding.Default;
         }
 
-        internal static object ReadToEnd2(object o) => ((TextReader)o).ReadToEnd();
+        internal static object ReadToEnd(object o) => ((TextReader)o).ReadToEnd();
 
         internal static object GetResponseCookies(object o) => ((HttpWebResponse)o).Cookies;
 
@@ -541,7 +541,7 @@ namespace Dal.bi
 
         internal static object GetCookieValue(object o) => ((System.Net.Cookie)o).Value;
 
-        internal static bool MoveNext3(object o) => ((IEnumerator)o).MoveNext();
+        internal static bool MoveNext(object o) => ((IEnumerator)o).MoveNext();
 
         internal static object ConcatFour(object o, object s, object w, object x)
         {
@@ -616,11 +616,11 @@ namespace Dal.bi
             return Encoding.UTF8;
         }
 
-        internal static object GetBytes3(object o, object s) => ((Encoding)o).GetBytes((string)s);
+        internal static object GetBytes(object o, object s) => ((Encoding)o).GetBytes((string)s);
 
         internal static void SetContentLength(object o, long s) => ((WebRequest)o).ContentLength = s;
 
-        internal static object GetRequestStream2(object o) => ((WebRequest)o).GetRequestStream();
+        internal static object GetRequestStream(object o) => ((WebRequest)o).GetRequestStream();
 
         internal static void WriteBytes(object o, object s, int w, int x) => ((Stream)o).Write((byte[])s, w, x);
 
@@ -688,7 +688,7 @@ namespace Dal.bi
             return FetchText((string)o);
         }
 
-        internal static object ComputeSignature(object o, object s, object w)
+        internal static object EncryptPasswordWithKey(object o, object s, object w)
         {
             return EncryptPassword((string)o, (string)s, (string)w);
         }
