@@ -42,7 +42,7 @@ namespace Dal
         {
             ulong avnum = 0;
 
-            for (ushort i = 0; i < 10; i++)
+            for (ushort i = 0; i < Displacements.Length; i++)
                 avnum += BaseChar[bv[Displacements[i]]] * Exponentiation(58, i);
 
             // Undoes ToBVString: subtracting ADD and applying XOR reverses (av ^ XOR) + ADD, with
@@ -61,7 +61,7 @@ namespace Dal
 
             av = (av ^ XOR) + ADD;
 
-            for (ushort i = 0; i < 10; i++)
+            for (ushort i = 0; i < Displacements.Length; i++)
                 bv[Displacements[i] - 2] = BVTable[Convert.ToInt32(av / Exponentiation(58, i) % 58)];
 
             return string.Format("BV{0}", new string(bv));
