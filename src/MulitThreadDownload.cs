@@ -404,25 +404,25 @@ namespace Dal
                         }
                     }
 
-                    var replaceUrl = new List<string>();
+                    var orderedUrls = new List<string>();
                     tmpUrls = new List<string>();
 
-                    var dl = new List<string>();
+                    var mcdnUrls = new List<string>();
                     foreach (var url in downInfo.Durls[partIndex].Urls)
                     {
                         // Addresses on .mcdn.bilivideo. hosts are moved to the end. The other
                         // mirrors are checked and tried first.
                         if (new Uri(url).Host.ToLower().Contains(".mcdn.bilivideo."))
                         {
-                            dl.Add(url);
+                            mcdnUrls.Add(url);
                         }
                         else
-                        replaceUrl.Add(url);
+                        orderedUrls.Add(url);
 
                     }
 
-                    replaceUrl.AddRange(dl);
-                    FilterUrl(replaceUrl, tmpUrls);
+                    orderedUrls.AddRange(mcdnUrls);
+                    FilterUrl(orderedUrls, tmpUrls);
 
                     // If no address passes the filter, the list from the last successful call is
                     // used. The loop only exits, after 5 s pauses, once some list is non-empty.
