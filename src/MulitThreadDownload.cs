@@ -55,7 +55,6 @@ namespace Dal
         private readonly List<FileStream> Files = new List<FileStream>(); //记录正在下载的文件
 
 
-
         public MulitThreadDownload(string _savePath, JJDownInfo DInfo, int _partIndex = 0)
         {
             partIndex = _partIndex;
